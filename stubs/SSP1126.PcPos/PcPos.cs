@@ -48,6 +48,8 @@ namespace SSP1126.PcPos.Infrastructure
     {
         private const int LanPort = 8888;
 
+        private static readonly Encoding Utf8 = new UTF8Encoding(false);
+
         private IDisposable _link;
         private Stream _stream;
         private StreamReader _reader;
@@ -145,7 +147,7 @@ namespace SSP1126.PcPos.Infrastructure
         {
             _link = link;
             _stream = stream;
-            _reader = new StreamReader(stream, new UTF8Encoding(false));
+            _reader = new StreamReader(stream, Utf8);
         }
 
         /// <summary>
@@ -160,7 +162,7 @@ namespace SSP1126.PcPos.Infrastructure
             }
             try
             {
-                byte[] data = new UTF8Encoding(false).GetBytes(request + "\n");
+                byte[] data = Utf8.GetBytes(request + "\n");
                 _stream.Write(data, 0, data.Length);
                 _stream.Flush();
                 Task<string> reply = _reader.ReadLineAsync();
