@@ -81,11 +81,12 @@ namespace Elralix.PosTerminal
                 return Reply("58", "شناسه پایانه مطابقت ندارد", "tid", TerminalId);
             }
             int number = Purchases.Count + 1;
-            string rrn = DateTime.Now.ToString("yyMMdd") + number.ToString("D6");
+            DateTime now = DateTime.Now;
+            string rrn = now.ToString("yyMMdd") + number.ToString("D6");
             string amount = Get(request, "amount");
             _last = Reply("00", "تراکنش موفق", "amount", amount, "affective", amount, "rrn", rrn,
                 "trace", number.ToString("D6"), "serial", number.ToString("D10"),
-                "date", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"), "card", "603799******4521",
+                "date", now.ToString("yyyy/MM/dd HH:mm:ss"), "card", "603799******4521",
                 "tid", TerminalId);
             Purchases[rrn] = _last;
             return _last;
