@@ -229,14 +229,25 @@ namespace Elralix.PosBridge
                 throw new BridgeException("NO_CONNECTION", "نوع اتصال کارتخوان مشخص نشده است.");
             }
 
+            // On a failed connect or initialization the factory is released here, as no caller
+            // gets it to dispose.
             if (!connected)
             {
+                new Link(factory).Dispose();
                 throw new BridgeException("CONNECT_FAILED", "اتصال به کارتخوان برقرار نشد.");
             }
 
             // Initialization runs only after SetCom or SetLan reports success. Replies are in
             // Persian and calls are synchronous.
-            factory.Initialization(ResponseLanguage.Persian, timeoutSec, AsyncType.NoneAsync);
+            try
+            {
+                factory.Initialization(ResponseLanguage.Persian, timeoutSec, AsyncType.NoneAsync);
+            }
+            catch
+            {
+                new Link(factory).Dispose();
+                throw;
+            }
             return factory;
         }
 
