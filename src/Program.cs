@@ -106,8 +106,7 @@ namespace Elralix.PosBridge
                 id = request.ContainsKey("id") ? Convert.ToString(request["id"]) : null;
                 string cmd = request.ContainsKey("cmd") ? Convert.ToString(request["cmd"]) : "";
                 // A non-object "args" value is treated as empty rather than rejected.
-                var args = request.ContainsKey("args") ? request["args"] as Dictionary<string, object> : null;
-                args = args ?? new Dictionary<string, object>();
+                var args = Dict(request, "args") ?? new Dictionary<string, object>();
 
                 switch (cmd)
                 {
